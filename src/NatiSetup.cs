@@ -109,7 +109,7 @@ internal class NatiSetup
         }
     }
 
-    private static object Shell() { return Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); }
+    private static dynamic Shell() { return Activator.CreateInstance(Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell")); }
     private static void Shortcut(string path)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
